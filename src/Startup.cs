@@ -5,7 +5,6 @@ using QUALARA.EasyCreator.Services.Licensing;
 using QUALARA.EasyCreator.Services.Panels;
 using QUALARA.EasyCreator.Services.Social;
 using QUALARA.EasyCreator.Services.Templates;
-using QUALARA.EasyCreator.Services.Templates.Packages;
 using QUALARA.Licensing;
 using QUALARA.Licensing.Services;
 using QUALARA.Licensing.Storage;

@@ -9,7 +9,6 @@ using Smartstore.Core.Data;
 using Smartstore.Web.Components;
 using Smartstore.Web.Controllers;
 using Smartstore.Web.Models.Catalog;
-using Smartstore.Web.Models.Media;
 
 namespace QUALARA.EasyCreator.Components
 {

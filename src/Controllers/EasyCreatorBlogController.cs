@@ -1,4 +1,5 @@
 using QUALARA.EasyCreator.Domain;
+using QUALARA.EasyCreator.Extensions;
 using QUALARA.EasyCreator.Models.Public;
 using QUALARA.EasyCreator.Services;
 using Microsoft.AspNetCore.Mvc;

@@ -1,5 +1,6 @@
 using System.Globalization;
 using QUALARA.EasyCreator.Domain;
+using QUALARA.EasyCreator.Extensions;
 using QUALARA.EasyCreator.Models;
 using QUALARA.EasyCreator.Services;
 using QUALARA.EasyCreator.Services.Layout;
@@ -57,7 +58,7 @@ namespace QUALARA.EasyCreator.Controllers
                 // A Blog starts with an empty, vertically arranged layout.
                 doc = LayoutDocument.NewEmpty();
                 // A new Blog is saved as vertical on every breakpoint before the editor opens.
-                doc.ArrangeDesktop = doc.ArrangeTablet = doc.ArrangePhone = AutoArrangeMode.Vertical;
+                doc.ArrangeDesktop = doc.ArrangeTablet = doc.ArrangePhone = AutoArrangeMode.Stacked;
                 story.LayoutJson = LayoutJsonIo.Serialize(doc);
                 await _storyService.UpdateAsync(story);
             }
@@ -72,7 +73,7 @@ namespace QUALARA.EasyCreator.Controllers
             {
                 // Applied again after parsing or importing so a Blog stays vertical even if its
                 // stored layout says otherwise.
-                doc.ArrangeDesktop = doc.ArrangeTablet = doc.ArrangePhone = AutoArrangeMode.Vertical;
+                doc.ArrangeDesktop = doc.ArrangeTablet = doc.ArrangePhone = AutoArrangeMode.Stacked;
             }
 
             // Repair duplicate node ids and persist the repaired layout.
@@ -190,7 +191,7 @@ namespace QUALARA.EasyCreator.Controllers
                 Gap        = doc.ContainerGap,
                 RowStoryIds = (doc.ContainerStoryIds ?? new List<int>()).Where(id => id > 0).ToList()
             };
-            await PopulateStorySelectAsync(story.Id);
+            await PopulateGridStoriesAsync(story.Id);
             ViewBag.EmbedHtmlUrl = Url.Action(nameof(GetEmbedStoryHtml), "EasyStoryAdmin", new { area = "Admin" });
             var theme = (await _settingFactory.LoadSettingsAsync<Smartstore.Core.Theming.ThemeSettings>()).DefaultTheme.NullEmpty() ?? "Flex";
             ViewBag.ThemeCssUrl = Url.Content("~/themes/" + theme.ToLowerInvariant() + "/theme.css");

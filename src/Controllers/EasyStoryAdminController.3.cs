@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using QUALARA.EasyCreator.Domain;
-using QUALARA.EasyCreator.Domain.Import;
 using QUALARA.EasyCreator.Models;
 using QUALARA.EasyCreator.Services;
 using QUALARA.EasyCreator.Services.Layout;
@@ -387,7 +386,7 @@ namespace QUALARA.EasyCreator.Controllers
                 await PersistPanelsAndBuildMapAsync(model.StoryId, model.Root, doc, keepKeys);
                 // Slots are ensured for the whole document, after the current page's panels are
                 // persisted, so every page has its slots before the bake map is read.
-                await EnsureSlotsForDocAsync(model.StoryId, fullDoc);
+                await RebuildPanelsAsync(model.StoryId, fullDoc);
 
                 // Bake map over the keys of all pages
                 var allKeys = new HashSet<string>(StringComparer.Ordinal);

@@ -334,11 +334,11 @@ namespace QUALARA.EasyCreator.Controllers
 
         [Permission("catalog.product.read")]
         public Task<IActionResult> ProductStoryTab(int productId)
-            => EntityStoryTabAsync("Product", productId);
+            => Story("Product", productId);
 
         [Permission("catalog.category.read")]
         public Task<IActionResult> CategoryStoryTab(int categoryId)
-            => EntityStoryTabAsync("Category", categoryId);
+            => Story("Category", categoryId);
 
         private async Task<List<SelectListItem>> BuildZoneSelectListAsync(string selected)
         {

@@ -13,7 +13,6 @@ using Smartstore.ComponentModel;
 using Smartstore.Core.Common;
 using Smartstore.Data;
 using Smartstore.Web.Controllers;
-using Smartstore.Web.Models.DataGrid;
 using Smartstore.Web.Modelling;
 using Microsoft.EntityFrameworkCore;
 using QUALARA.EasyCreator.Licensing;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using QUALARA.EasyCreator.Domain;
 using QUALARA.EasyCreator.Models;
+using QUALARA.EasyCreator.Services.Layout;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
@@ -14,14 +15,12 @@ using Smartstore.Web.Controllers;
 
 namespace QUALARA.EasyCreator.Controllers
 {
-    [Route("[area]/crseasycreator/story/{action=index}/{id?}")]
-    [RequestFormLimits(ValueCountLimit = 32768)]
     public partial class EasyStoryAdminController : AdminController
     {
         /// <summary>
         /// Fills the topic and story select lists used by the editor view.
         /// </summary>
-        private async Task PrepareDropdowns(int storyId)
+        private async Task PopulateCatalogListsAsync(int storyId)
         {
             var topics = await _db.Topics
                 .AsNoTracking()
@@ -43,12 +42,12 @@ namespace QUALARA.EasyCreator.Controllers
             ViewBag.EcStories = stories.Select(s => new SelectListItem
             {
                 Value = s.Id.ToString(),
-                Text = (s.StoryType == StoryType.Quiz ? "🎯 " : "📖 ") + (s.Title.NullEmpty() ?? s.SystemName)
+                Text = (s.StoryType == StoryType.Container ? "🎯 " : "📖 ") + (s.Title.NullEmpty() ?? s.SystemName)
             }).ToList();
         }
 
 
-        private async Task PrepareLocLangs(int storyId, NodeModel root)
+        private async Task PopulateLocalesAsync(int storyId, NodeModel root)
         {
             var allLangs = GetLanguagesCached();
             var masterId = _languageService.GetMasterLanguageId();
@@ -89,51 +88,30 @@ namespace QUALARA.EasyCreator.Controllers
                     .ToListAsync()
                 : new List<LocalizedProperty>();
 
-            var htmlNodes = new List<NodeModel>();
-            CollectHtmlNodes(root, htmlNodes);
-
-            foreach (var n in htmlNodes)
-            {
-                if (!byKey.TryGetValue(n.Id, out var panel))
-                {
-                    panel = null;
-                }
-
-                // Every language gets an entry, the master included; with no panel row for a node,
-                // all values stay null rather than falling back.
-                n.Locales = allLangs.Select(l => new NodeLocalizedModel
-                {
-                    LanguageId = l.Id,
-                    LanguageName = l.Name,
-                    Flag = l.FlagImageFileName ?? l.UniqueSeoCode?.ToLowerInvariant() + ".png",
-                    Value = panel == null
-                        ? null
-                        : rows.FirstOrDefault(r => r.EntityId == panel.Id
-                                                && r.LanguageId == l.Id)?.LocaleValue
-                }).ToList();
-            }
-
             var locNodes = new List<NodeModel>();
             CollectLocNodes(root, locNodes);
 
             foreach (var n in locNodes)
             {
-                bool isTxt = "text".Equals(n.Type, StringComparison.OrdinalIgnoreCase);
-                bool isTb = "textblock".Equals(n.Type, StringComparison.OrdinalIgnoreCase);
-
-                if (!isTxt && !isTb)
+                // Every language gets an entry, the master included; a slot with no panel row
+                // stays null rather than falling back.
+                n.Locales = allLangs.Select(l =>
                 {
-                    continue;
-                }
-
-                n.Locales = allLangs.Select(l => new NodeLocalizedModel
-                {
-                    LanguageId = l.Id,
-                    LanguageName = l.Name,
-                    Flag = l.FlagImageFileName ?? l.UniqueSeoCode?.ToLowerInvariant() + ".png",
-                    Value = n.NodeLocales?.FirstOrDefault(x =>
-                                  string.Equals(x.LanguageId, l.UniqueSeoCode, StringComparison.OrdinalIgnoreCase))
-                              ?.Value ?? (isTb ? n.TbBody : n.Value)
+                    var loc = new NodeLocalizedModel { LanguageId = l.Id };
+                    foreach (var slot in PanelLocSlots.TextSlots(n.Id, n.Type))
+                    {
+                        var value = byKey.TryGetValue(slot.Key, out var panel)
+                            ? rows.FirstOrDefault(r => r.EntityId == panel.Id && r.LanguageId == l.Id)?.LocaleValue
+                            : null;
+                        switch (slot.Name)
+                        {
+                            case PanelLocSlots.SlotHtml: loc.Html = value; break;
+                            case PanelLocSlots.SlotText: case PanelLocSlots.SlotTbText: loc.Text = value; break;
+                            case PanelLocSlots.SlotTbTitle: loc.Title = value; break;
+                            case PanelLocSlots.SlotTbSub: loc.Subtitle = value; break;
+                        }
+                    }
+                    return loc;
                 }).ToList();
             }
         }

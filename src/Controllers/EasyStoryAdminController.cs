@@ -258,7 +258,7 @@ public partial class EasyStoryAdminController : AdminController
             StoriesTabCount = all.Count(s => s.StoryType != StoryType.Blog),
             BlogTabCount = all.Count(s => s.StoryType == StoryType.Blog),
             AllZones = allZones,
-            ViewCounts = await LoadViewCountsAsync(pageItems.Select(s => s.Id).ToList()),
+            ViewCounts = await LoadStoryViewCountsAsync(pageItems.Select(s => s.Id).ToList()),
         };
 
         return View(model);

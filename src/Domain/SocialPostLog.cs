@@ -19,9 +19,9 @@ namespace QUALARA.EasyCreator.Domain
         public int ChannelAccountId { get; set; }
 
         /// <summary>
-        /// Status is stored as a plain integer, so its meaning lives in the code that writes it.
+        /// Status is stored as a plain integer column; SocialPostStatus gives its meaning.
         /// </summary>
-        public int Status { get; set; }
+        public SocialPostStatus Status { get; set; }
 
         /// <summary>
         /// Null until a post has gone out.

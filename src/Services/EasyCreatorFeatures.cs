@@ -10,6 +10,7 @@ namespace QUALARA.EasyCreator.Services
     {
         private readonly IQualaraLicenseService _license;
         private readonly IBlogFeatureGate _blogGate;
+        private readonly EasyCreatorSettings _settings;
         /// <summary>
         /// Null until the first read; then holds the one license result for this instance's
         /// lifetime.

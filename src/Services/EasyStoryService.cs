@@ -338,7 +338,7 @@ namespace QUALARA.EasyCreator.Services
         }
 
         /// <summary>
-        /// The layout is composed in the working language, and rootClass "-s{storyId}" is passed so
+        /// The layout is composed in the working language, and scope "-s{storyId}" is passed so
         /// each story's CSS is scoped to its own root class. Blog tags change only for Blog stories
         /// and only when non-null, so null keeps the existing tags.
         /// </summary>
@@ -360,7 +360,7 @@ namespace QUALARA.EasyCreator.Services
             doc ??= LayoutDocument.NewEmpty();
 
             var storeLangId = _workContext.WorkingLanguage?.Id ?? 0;
-            var (html, css) = await _layoutComposer.ComposeAsync(doc, parallaxScrolling, parallaxPlus, storeLangId, localizedHtml: localizedHtml, rootClass: "-s" + storyId, fullWidth: fullWidth, ct: ct);
+            var (html, css) = await _layoutComposer.ComposeAsync(doc, parallaxScrolling, parallaxPlus, storeLangId, previewStage: null, localizedHtml: localizedHtml, scope: "-s" + storyId, fullWidth: fullWidth, ct: ct);
 
             story.LayoutJson = LayoutJsonIo.Serialize(doc);
             story.ParallaxScrolling = parallaxScrolling;
@@ -453,7 +453,7 @@ namespace QUALARA.EasyCreator.Services
         {
             doc ??= LayoutDocument.NewEmpty();
             var storeLangId = _workContext.WorkingLanguage?.Id ?? 0;
-            return await _layoutComposer.ComposeAsync(doc, parallaxScrolling, parallaxPlus, storeLangId, previewStage: previewStage, localizedHtml: localizedHtml, rootClass: string.Empty, fullWidth: fullWidth, ct: ct);
+            return await _layoutComposer.ComposeAsync(doc, parallaxScrolling, parallaxPlus, storeLangId, previewStage: previewStage, localizedHtml: localizedHtml, scope: string.Empty, fullWidth: fullWidth, ct: ct);
         }
 
         /// <summary>

@@ -63,10 +63,10 @@ namespace QUALARA.EasyCreator.Services.Layout
             if (_allCodes.Count == 0) _allCodes.Add(_masterCode);
         }
 
-        public Task<(string html, string css)> ComposeAsync(LayoutDocument doc, bool parallaxScrolling, bool parallaxPlus, int languageId, CancellationToken ct = default)
+        public Task<(string Html, string Css)> ComposeAsync(LayoutDocument doc, bool parallaxScrolling, bool parallaxPlus, int languageId, CancellationToken ct = default)
             => ComposeAsync(doc, parallaxScrolling, parallaxPlus, languageId, null, null, "", false, ct);
 
-        public Task<(string html, string css)> ComposeAsync(LayoutDocument doc, bool parallaxScrolling, bool parallaxPlus, int languageId, string previewStage, CancellationToken ct = default)
+        public Task<(string Html, string Css)> ComposeAsync(LayoutDocument doc, bool parallaxScrolling, bool parallaxPlus, int languageId, string previewStage, CancellationToken ct = default)
             => ComposeAsync(doc, parallaxScrolling, parallaxPlus, languageId, previewStage, null, "", false, ct);
 
         private string _scope = "";
@@ -74,7 +74,7 @@ namespace QUALARA.EasyCreator.Services.Layout
         private bool _fullWidth;
         // Auto-Anordnung nach Geräteklasse (frei/absolut im Editor; greift nur bei aktivierter Automatik). Effektiv ggf. je Seite überschrieben.
         private AutoArrangeMode _arrD, _arrT, _arrP;
-        public async Task<(string html, string css)> ComposeAsync(LayoutDocument doc, bool parallaxScrolling, bool parallaxPlus, int languageId, string previewStage, IDictionary<string, IDictionary<string, string>> localizedHtml, string scope = "", bool fullWidth = false, CancellationToken ct = default)
+        public async Task<(string Html, string Css)> ComposeAsync(LayoutDocument doc, bool parallaxScrolling, bool parallaxPlus, int languageId, string previewStage, IDictionary<string, IDictionary<string, string>> localizedHtml, string scope = "", bool fullWidth = false, CancellationToken ct = default)
         {
             // A null document is rendered as an empty layout, so callers always get an HTML and
             // CSS pair back.

@@ -1,5 +1,6 @@
 using QUALARA.EasyCreator.Configuration;
 using QUALARA.EasyCreator.Domain;
+using QUALARA.EasyCreator.Extensions;
 using Smartstore.Core.Content.Media;
 using Smartstore.Core.Seo;
 using Smartstore.Core.Stores;

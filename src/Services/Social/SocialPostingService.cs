@@ -24,6 +24,7 @@ public partial class SocialPostingService : ISocialPostingService
     private readonly IEnumerable<ISocialChannelProvider> _providers;
     private readonly IEasyCreatorFeatures _features;
     private readonly ILogger<SocialPostingService> _logger;
+    private readonly EasyCreatorSettings _settings;
 
     public SocialPostingService(
         SmartDbContext db,
@@ -80,7 +81,7 @@ public partial class SocialPostingService : ISocialPostingService
         {
             var query = _db.QualaraEasyCreatorStories()
                 .AsNoTracking()
-                .Where(s => s.StoryType == EasyStoryType.ConverterStory && s.IsPublished)
+                .Where(s => s.StoryType == StoryType.Blog && s.IsPublished)
                 .Where(s => s.PublishFromUtc == null || s.PublishFromUtc <= now)
                 .Where(s => s.PublishUntilUtc == null || s.PublishUntilUtc >= now);
 

@@ -157,7 +157,7 @@ public class TemplatePackageService : ITemplatePackageService
         var json = LayoutJsonIo.Serialize(doc);
 
         var name = manifest.Name.NullEmpty() ?? "Import";
-        return await _templateStore.SaveAsync(name, manifest.Description, json, isStarter: true, ct: ct);
+        return await _templateStore.SaveAsync(name, manifest.Description, json, hasContent: true, ct: ct);
     }
 
     /// <summary>

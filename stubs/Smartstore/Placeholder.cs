@@ -1,0 +1,1 @@
+namespace Smartstore { internal static class Placeholder { } }
