@@ -1,1 +1,0 @@
-namespace Smartstore { internal static class Placeholder { } }
