@@ -148,6 +148,7 @@ namespace Smartstore.Engine
                     await InstallModuleAsync(app.Services, appContext, descriptor, logger);
                 }
 
+                await ApplyConfiguredSettingsAsync(app);
                 appContext.AppDataRoot.WriteAllText(InstalledMarkerFile, DateTime.UtcNow.ToString("o"));
             }
 
@@ -181,6 +182,27 @@ namespace Smartstore.Engine
                 r.Build(app);
 
             MapTaskEndpoints(app);
+        }
+
+        /// <summary>
+        /// Writes the setting rows named in the configuration section StandIn:Settings
+        /// ("TypeName.Property": value), so a host's settings file can preset module settings.
+        /// </summary>
+        private static async Task ApplyConfiguredSettingsAsync(WebApplication app)
+        {
+            var entries = app.Configuration.GetSection("StandIn:Settings").GetChildren().ToList();
+            if (entries.Count == 0) return;
+
+            await using var scope = app.Services.CreateAsyncScope();
+            var db = scope.ServiceProvider.GetRequiredService<SmartDbContext>();
+            foreach (var entry in entries)
+            {
+                var row = await db.Settings.FirstOrDefaultAsync(x => x.Name == entry.Key && x.StoreId == 0);
+                if (row == null)
+                    db.Settings.Add(row = new Setting { Name = entry.Key, StoreId = 0 });
+                row.Value = entry.Value;
+            }
+            await db.SaveChangesAsync();
         }
 
         /// <summary>Creates, through DI, the module's ModuleBase subclass and calls InstallAsync.</summary>
