@@ -112,6 +112,27 @@ namespace Smartstore.Core
             }
 
             await db.SaveChangesAsync();
+
+            // The host's own texts that module views use, in the master language.
+            var master = await db.Set<Language>().OrderBy(x => x.DisplayOrder).FirstAsync();
+            foreach (var (name, value) in HostResources)
+            {
+                if (!await db.Set<LocaleStringResource>().AnyAsync(x => x.LanguageId == master.Id && x.ResourceName == name))
+                    db.Set<LocaleStringResource>().Add(new LocaleStringResource { LanguageId = master.Id, ResourceName = name, ResourceValue = value });
+            }
+            await db.SaveChangesAsync();
         }
+
+        private static readonly (string Name, string Value)[] HostResources =
+        {
+            ("Admin.Common.Save", "Save"),
+            ("Admin.Common.Cancel", "Cancel"),
+            ("Admin.Common.AreYouSure", "Are you sure?"),
+            ("Admin.Common.DataSuccessfullySaved", "The data was saved."),
+            ("Admin.Common.TaskSuccessfullyProcessed", "The task was processed."),
+            ("Common.Edit", "Edit"),
+            ("Common.Delete", "Delete"),
+            ("Common.Trash", "Trash"),
+        };
     }
 }
