@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Smartstore.Web.Modelling;
 
 namespace QUALARA.EasyCreator.Models
@@ -8,6 +9,8 @@ namespace QUALARA.EasyCreator.Models
     [LocalizedDisplay("Plugins.QUALARA.EasyCreator.Social.")]
     public class SocialAccountModel : EntityModelBase
     {
+        /// <summary>Required like the entity's column, so a blank name shows the form again.</summary>
+        [Required]
         [LocalizedDisplay("*DisplayName")]
         public string DisplayName { get; set; }
 
