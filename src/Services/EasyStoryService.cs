@@ -170,6 +170,8 @@ namespace QUALARA.EasyCreator.Services
             if (story == null)
                 return;
 
+            // The story's panels go with it; its slug goes through the host.
+            _db.QualaraEasyCreatorPanels().RemoveRange(_db.QualaraEasyCreatorPanels().Where(p => p.StoryId == id));
             _db.QualaraEasyCreatorStories().Remove(story);
             await _db.SaveChangesAsync(ct);
         }

@@ -102,6 +102,7 @@ namespace Smartstore.Core.Data
 
         public override int SaveChanges(bool acceptAllChangesOnSuccess)
         {
+            RemoveRowsOfDeletedEntities();
             var entries = CollectHookedEntries();
             RunHooksAsync(entries, before: true, CancellationToken.None).GetAwaiter().GetResult();
             var result = base.SaveChanges(acceptAllChangesOnSuccess);
@@ -111,11 +112,28 @@ namespace Smartstore.Core.Data
 
         public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
         {
+            RemoveRowsOfDeletedEntities();
             var entries = CollectHookedEntries();
             await RunHooksAsync(entries, before: true, cancellationToken);
             var result = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
             await RunHooksAsync(entries, before: false, cancellationToken);
             return result;
+        }
+
+        /// <summary>
+        /// As the host does: a deleted entity takes its slugs and localized values with it.
+        /// </summary>
+        private void RemoveRowsOfDeletedEntities()
+        {
+            var deleted = ChangeTracker.Entries()
+                .Where(e => e.State == EntityState.Deleted && e.Entity is BaseEntity && e.Entity is ISlugSupported or ILocalizedEntity)
+                .Select(e => (Name: e.Metadata.ClrType.Name, ((BaseEntity)e.Entity).Id))
+                .ToList();
+            foreach (var (name, id) in deleted)
+            {
+                UrlRecords.RemoveRange(UrlRecords.Where(x => x.EntityName == name && x.EntityId == id));
+                LocalizedProperties.RemoveRange(LocalizedProperties.Where(x => x.LocaleKeyGroup == name && x.EntityId == id));
+            }
         }
 
         private List<HookedEntity> CollectHookedEntries()
