@@ -23,6 +23,8 @@ namespace QUALARA.EasyCreator.Configuration
         public string SocialPostingDefaultTemplate { get; set; }
         /// <summary>Optional UTM tail appended to posted URLs; {channel} is replaced with the channel name.</summary>
         public string SocialPostingUtm { get; set; }
+        /// <summary>Base URL of the upload-post API (photo and text endpoints are appended); blank falls back to the address in UploadPostProvider.</summary>
+        public string SocialPostingUploadPostBaseUrl { get; set; } = "https://api.upload-post.com/api";
 
         public bool SanitizeHtmlContent { get; set; } = true;
 

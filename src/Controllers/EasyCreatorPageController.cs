@@ -1,13 +1,14 @@
 using QUALARA.EasyCreator.Domain;
 using QUALARA.EasyCreator.Services;
 using Smartstore.Core;
+using Smartstore.Core.Localization;
 using Smartstore.Web.Controllers;
 
 namespace QUALARA.EasyCreator.Controllers
 {
     /// <summary>
     /// Storefront page of a Page or Blog story, reached by its SEO slug through
-    /// EasyCreatorPageSlugRouter.
+    /// EasyCreatorPageSlugRouter (conventionally routed: the slug route's values name this action).
     /// </summary>
     public class EasyCreatorPageController : PublicController
     {
@@ -43,10 +44,14 @@ namespace QUALARA.EasyCreator.Controllers
 
             await StoryViewCounter.TryCountAsync(story, _workContext);
 
-            var (html, css) = await _renderer.BuildHtmlAsync(story.Id, _workContext.WorkingLanguage.Id);
+            var language = _workContext.WorkingLanguage;
+            var (html, css) = await _renderer.BuildHtmlAsync(story.Id, language.Id);
             ViewBag.StoryHtml = html;
             ViewBag.StoryCss = css;
-            ViewBag.Title = story.MetaTitle.NullEmpty() ?? story.GetDisplayName();
+            ViewBag.LangCode = language.UniqueSeoCode;
+            ViewBag.Title = story.GetLocalized(x => x.MetaTitle).Value.NullEmpty()
+                ?? story.GetLocalized(x => x.Title).Value.NullEmpty()
+                ?? story.GetDisplayName();
 
             return View(story);
         }

@@ -74,7 +74,7 @@ namespace QUALARA.EasyCreator.Controllers
 
         private async Task<IActionResult> ShowPickerAsync(EasyStory story)
         {
-            ViewBag.SystemTemplates = new List<EasyTemplate>();
+            ViewBag.SystemTemplates = _templateProvider.GetAll();
             ViewBag.UserTemplates = await _templateStore.ListAsync();
             return View("TemplatePicker", story);
         }
@@ -284,7 +284,7 @@ namespace QUALARA.EasyCreator.Controllers
             }
 
             // reload so panels pick up any panel changes + new panel ids, keep the focus on the saved/active panel
-            return RedirectToAction(nameof(Editor), new { id = model.StoryId, open = focusId.NullEmpty(), viewport = model.Viewport });
+            return RedirectToAction(nameof(Editor), new { id = model.StoryId, open = focusId.NullEmpty(), vp = model.Viewport });
         }
 
         private async Task<IActionResult> SaveSliderLayoutAsync(LayoutEditorModel model, string? command)
@@ -420,7 +420,7 @@ namespace QUALARA.EasyCreator.Controllers
                 NotifyError(ex.Message, true);
             }
 
-            return RedirectToAction(nameof(Editor), new { id = model.StoryId, page = gotoPage, open = focusId.NullEmpty(), viewport = model.Viewport });
+            return RedirectToAction(nameof(Editor), new { id = model.StoryId, page = gotoPage, open = focusId.NullEmpty(), vp = model.Viewport });
         }
 
         /// <summary>

@@ -53,6 +53,8 @@ public class QualaraEasyCreatorMediaController : AdminController
     {
         if (!_features.PluginActive)
         {
+            ViewBag.EcInactiveTitle = T("Plugins.QUALARA.EasyCreator.Feature.FileManagerDisabledTitle").Value;
+            ViewBag.EcInactiveBody  = T("Plugins.QUALARA.EasyCreator.Feature.MediaManagerDisabled").Value;
             context.Result = View("EcInactive");
             return;
         }

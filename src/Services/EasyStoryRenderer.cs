@@ -130,6 +130,7 @@ namespace QUALARA.EasyCreator.Services
                     || string.Equals(args.Tag?.TagName, "iframe", StringComparison.OrdinalIgnoreCase))
                 {
                     var allowed =
+                        url.StartsWith("/easycreator/frameproxy?", StringComparison.OrdinalIgnoreCase) ||
                         url.StartsWith("https://www.youtube.com/embed/", StringComparison.OrdinalIgnoreCase) ||
                         url.StartsWith("https://www.youtube-nocookie.com/embed/", StringComparison.OrdinalIgnoreCase) ||
                         url.StartsWith("https://player.vimeo.com/video/", StringComparison.OrdinalIgnoreCase) ||

@@ -21,6 +21,8 @@ public class StandInFactory : WebApplicationFactory<Program>
     public Dictionary<string, string> Settings { get; } = new()
     {
         ["StandIn:LicenseServerUrl"] = "",
+        ["StandIn:UploadPostServerUrl"] = "",
+        ["StandIn:WebhookServerUrl"] = "",
         ["StandIn:Settings:EasyCreatorSettings.LicenseServerUrlOverride"] = "",
     };
 

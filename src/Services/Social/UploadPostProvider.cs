@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using QUALARA.EasyCreator.Configuration;
 using QUALARA.EasyCreator.Domain;
 using Smartstore;
 using Smartstore.Core.Security;
@@ -18,11 +19,13 @@ namespace QUALARA.EasyCreator.Services.Social
 
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly IEncryptor _encryptor;
+        private readonly EasyCreatorSettings _settings;
 
-        public UploadPostProvider(IHttpClientFactory httpClientFactory, IEncryptor encryptor)
+        public UploadPostProvider(IHttpClientFactory httpClientFactory, IEncryptor encryptor, EasyCreatorSettings settings)
         {
             _httpClientFactory = httpClientFactory;
             _encryptor = encryptor;
+            _settings = settings;
         }
 
         public string Key => "uploadpost";
@@ -76,7 +79,7 @@ namespace QUALARA.EasyCreator.Services.Social
             }
 
             var client = _httpClientFactory.CreateClient("qualara-easycreator-social");
-            using var msg = new HttpRequestMessage(HttpMethod.Post, BaseUrl + path) { Content = form };
+            using var msg = new HttpRequestMessage(HttpMethod.Post, (_settings.SocialPostingUploadPostBaseUrl.NullEmpty() ?? BaseUrl).TrimEnd('/') + path) { Content = form };
             msg.Headers.TryAddWithoutValidation("Authorization", "Apikey " + apiKey);
 
             try

@@ -60,11 +60,12 @@ namespace QUALARA.EasyCreator.Services.Social
             try
             {
                 using var resp = await client.SendAsync(msg, ct);
-                // On success the response body is never read, and no post id or URL is returned.
-                if (resp.IsSuccessStatusCode)
-                    return SocialPostResult.Ok();
-
                 var respBody = await resp.Content.ReadAsStringAsync(ct);
+                // A JSON answer may carry the post's id and URL; any other body still counts as
+                // success.
+                if (resp.IsSuccessStatusCode)
+                    return OkFromAnswer(respBody);
+
                 // Only failed responses are read, and at most 400 characters of the body go into
                 // the message.
                 return SocialPostResult.Fail($"HTTP {(int)resp.StatusCode}: {respBody.Truncate(400)}");
@@ -72,6 +73,22 @@ namespace QUALARA.EasyCreator.Services.Social
             catch (Exception ex)
             {
                 return SocialPostResult.Fail(ex.Message);
+            }
+        }
+
+        private static SocialPostResult OkFromAnswer(string body)
+        {
+            try
+            {
+                using var doc = JsonDocument.Parse(body);
+                var root = doc.RootElement;
+                return SocialPostResult.Ok(
+                    root.TryGetProperty("id", out var id) ? id.ToString() : null,
+                    root.TryGetProperty("url", out var url) ? url.GetString() : null);
+            }
+            catch
+            {
+                return SocialPostResult.Ok();
             }
         }
 

@@ -92,6 +92,9 @@ namespace QUALARA.EasyCreator.Services.Templates
 				// held.
 				manifest.Name = manifest.Name.NullEmpty() ?? key;
 				manifest.LayoutJson = layout;
+				// A slot template's markup and styles: "<key>.html" / "<key>.css" beside the layout (optional).
+				manifest.Html = ReadResource(asm, "QUALARA.EasyCreator.Templates." + key + ".html");
+				manifest.Css = ReadResource(asm, "QUALARA.EasyCreator.Templates." + key + ".css");
 				list.Add(manifest);
 			}
 

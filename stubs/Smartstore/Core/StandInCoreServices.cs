@@ -53,6 +53,7 @@ namespace Smartstore.Core
             services.TryAddScoped<SlugRouteTransformer>();
 
             services.TryAddScoped<ILinkResolver, LinkResolver>();
+            services.TryAddScoped<Smartstore.Events.IEventPublisher, Smartstore.Events.EventPublisher>();
         }
 
         /// <summary>

@@ -21,6 +21,7 @@ using Smartstore.Core.Catalog;
 using Smartstore.Core.Configuration;
 using Smartstore.Core.Content.Media;
 using Smartstore.Core.Data;
+using Smartstore.Core.Seo.Routing;
 using Smartstore.Data;
 using Smartstore.Data.Providers;
 using Smartstore.Engine.Builders;
@@ -182,6 +183,9 @@ namespace Smartstore.Engine
                 r.Build(app);
 
             MapTaskEndpoints(app);
+
+            // Last: the slug routers' named routes (URL generation) and the catch-all "{**SeName}" slug lookup.
+            SlugRouteTransformer.MapDynamicRoute(app);
         }
 
         /// <summary>
