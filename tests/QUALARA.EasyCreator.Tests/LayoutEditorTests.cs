@@ -154,6 +154,7 @@ public class LayoutEditorTests
         await OpenAsync(client, dup);
         var picker = await (await client.GetAsync(Base + "editor/" + empty)).Content.ReadAsStringAsync();
 
+        Assert.DoesNotContain("Plugins.QUALARA.EasyCreator.", opened.Html + blogForm.Html + picker);
         Assert.Equal("834", opened["Viewport"]);
         Assert.Equal("t1", opened["OpenNodeId"]);
         Assert.Contains("About us</option>", opened.Html); // topic select list from the stand-in's topics
@@ -184,6 +185,7 @@ public class LayoutEditorTests
 
         // add a text panel into the container, at the tablet breakpoint
         var form = await OpenAsync(client, id);
+        File.WriteAllText("/tmp/helperA/editor.html", form.Html);
         form.Set("Viewport", "834");
         var added = await form.PostAsync(client, "savelayout", ("command", "add:box:text"));
         Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);

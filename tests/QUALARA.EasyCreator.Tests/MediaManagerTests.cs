@@ -120,6 +120,7 @@ public class MediaManagerTests
         var fileFolder = (int)Folder(await media.PostAsync("folders"), "file")["id"]!;
 
         var html = await media.Client.GetStringAsync(Base + "index?pickMode=true&typeFilter=image");
+        File.WriteAllText("/tmp/helperD/index.html", html); // TEMP
         var page0 = await media.PostAsync("files", ("folderId", fileFolder), ("PageSize", 2), ("PageIndex", 0));
         var page1 = await media.PostAsync("files", ("folderId", fileFolder), ("PageSize", 2), ("PageIndex", 1));
         var search = await media.FilesAsync(("Term", "blu"));
@@ -427,8 +428,11 @@ public class MediaManagerTests
         if (shown)
         {
             Assert.Contains("data-field=\"FileId\"", html);
-            File.WriteAllText("/tmp/helperD/picker.html", html);
-            Assert.Contains("data-url=\"/Admin/crseasycreator/media?pickMode=True&amp;multiSelect=False&amp;typeFilter=image\"", html);
+            const string pickerUrl = "/Admin/crseasycreator/media/index?pickMode=True&multiSelect=False&typeFilter=image";
+            Assert.Contains("data-url=\"" + pickerUrl.Replace("&", "&amp;") + "\"", html);
+            var picker = await media.Client.GetStringAsync(pickerUrl);
+            Assert.Contains("\"PickMode\":true", picker);
+            Assert.Contains("\"TypeFilter\":\"image\"", picker);
             Assert.Contains("Browse media", html);
         }
     }

@@ -218,6 +218,13 @@ public class StorefrontTests
         Assert.Contains("/Modules/QUALARA.EasyCreator/css/easycreator.css", html);
         Assert.Contains("Stand-in shop", html);
         Assert.Equal("1", (await ViewAttributesAsync(factory, id))["Views"]);
+
+        // Live catalog blocks of a page are rendered by their components, not left as placeholders.
+        var block = new QUALARA.EasyCreator.Services.Catalog.CatalogPanelConfig { Kind = "newsletter" }.ToBase64();
+        await AddStoryAsync(factory, "news", s => { s.StoryType = StoryType.Page; s.HtmlCache = $"<div class=\"ec-catalog-ph\" data-ec-cfg=\"{block}\">Newsletter</div>"; }, slug: "news");
+        var news = await factory.CreateClient().GetStringAsync("/news");
+        Assert.Contains("class=\"ec-newsletter-form\"", news);
+        Assert.DoesNotContain("ec-catalog-ph", news);
     }
 
     [Fact]
