@@ -185,7 +185,6 @@ public class LayoutEditorTests
 
         // add a text panel into the container, at the tablet breakpoint
         var form = await OpenAsync(client, id);
-        File.WriteAllText("/tmp/helperA/editor.html", form.Html);
         form.Set("Viewport", "834");
         var added = await form.PostAsync(client, "savelayout", ("command", "add:box:text"));
         Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);

@@ -120,7 +120,6 @@ public class MediaManagerTests
         var fileFolder = (int)Folder(await media.PostAsync("folders"), "file")["id"]!;
 
         var html = await media.Client.GetStringAsync(Base + "index?pickMode=true&typeFilter=image");
-        File.WriteAllText("/tmp/helperD/index.html", html); // TEMP
         var page0 = await media.PostAsync("files", ("folderId", fileFolder), ("PageSize", 2), ("PageIndex", 0));
         var page1 = await media.PostAsync("files", ("folderId", fileFolder), ("PageSize", 2), ("PageIndex", 1));
         var search = await media.FilesAsync(("Term", "blu"));
