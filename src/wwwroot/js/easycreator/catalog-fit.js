@@ -1,5 +1,5 @@
 /* QUALARA EasyCreator: loads embeds (iframe data-ec-src -> src) when they come near the viewport, and lets
-   catalog blocks (.ec-catalog-ph) fill the panel they sit in. */
+   catalog blocks (.ec-catalog-ph) fill the panel they sit in and their sliders move. */
 (function () {
     "use strict";
 
@@ -27,6 +27,17 @@
                 ph.style.maxHeight = panel.clientHeight + "px";
                 ph.style.overflow = "auto";
             }
+        });
+
+        // Catalog sliders with an interval (seconds) move on by one item, back to the start after the last.
+        Array.prototype.forEach.call(document.querySelectorAll(".ec-catalog-slider[data-interval]"), function (row) {
+            var seconds = parseInt(row.getAttribute("data-interval"), 10);
+            var item = row.querySelector(".ec-catalog-item");
+            if (!(seconds > 0) || !item) return;
+            setInterval(function () {
+                var atEnd = row.scrollLeft + row.clientWidth >= row.scrollWidth - 1;
+                row.scrollTo({ left: atEnd ? 0 : row.scrollLeft + item.offsetWidth, behavior: "smooth" });
+            }, seconds * 1000);
         });
     }
 
