@@ -393,6 +393,14 @@ namespace QUALARA.EasyCreator.Services
 			sb.Append(html);
 			sb.Append("</div>");
 
+			AppendRuntimeScripts(sb, s, html, baseHref);
+
+			return new HtmlString(sb.ToString());
+		}
+
+		/// <summary>Runtime scripts of a story, also written by the story page.</summary>
+		internal static void AppendRuntimeScripts(System.Text.StringBuilder sb, EasyStory s, string html, string baseHref)
+		{
 			// Runtime scripts, only when the story needs them.
 			if (s.ParallaxScrolling || s.ParallaxPlus)
 				sb.Append($"<script src=\"{baseHref}/Modules/QUALARA.EasyCreator/js/easycreator/parallax-runtime.js?v={_staticVersion}\"></script>");
@@ -402,9 +410,10 @@ namespace QUALARA.EasyCreator.Services
 				sb.Append($"<script src=\"{baseHref}/Modules/QUALARA.EasyCreator/js/easycreator/ec-slider.js?v={_staticVersion}\"></script>");
 			if (html.Contains("ec-catalog-ph", StringComparison.Ordinal) || html.Contains("data-ec-src", StringComparison.Ordinal))
 				sb.Append($"<script src=\"{baseHref}/Modules/QUALARA.EasyCreator/js/easycreator/catalog-fit.js?v={_staticVersion}\"></script>");
-
-			return new HtmlString(sb.ToString());
 		}
+
+		/// <summary>Version query of the module's static files, also used by the story page.</summary>
+		internal static string StaticVersion => _staticVersion;
 
 		/// <summary>Admin-only corner button: opens this story in the EasyCreator editor (new tab).</summary>
 		private static void AppendAdminEditOverlay(System.Text.StringBuilder sb, string baseHref, int storyId, string systemName)
