@@ -104,7 +104,7 @@ namespace QUALARA.EasyCreator.Services.Social
             }
         }
 
-        private static (string? PostUrl, string? PostId) TryExtractPostRef(string body)
+        internal static (string? PostUrl, string? PostId) TryExtractPostRef(string body)
         {
             try
             {

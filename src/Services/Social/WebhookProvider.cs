@@ -61,10 +61,13 @@ namespace QUALARA.EasyCreator.Services.Social
             {
                 using var resp = await client.SendAsync(msg, ct);
                 var respBody = await resp.Content.ReadAsStringAsync(ct);
-                // A JSON answer may carry the post's id and URL; any other body still counts as
-                // success.
+                // A JSON answer may carry the post's id and URL, read as for upload-post; any other
+                // body still counts as success.
                 if (resp.IsSuccessStatusCode)
-                    return OkFromAnswer(respBody);
+                {
+                    var (postUrl, postId) = UploadPostProvider.TryExtractPostRef(respBody);
+                    return SocialPostResult.Ok(postId, postUrl);
+                }
 
                 // Only failed responses are read, and at most 400 characters of the body go into
                 // the message.
@@ -73,22 +76,6 @@ namespace QUALARA.EasyCreator.Services.Social
             catch (Exception ex)
             {
                 return SocialPostResult.Fail(ex.Message);
-            }
-        }
-
-        private static SocialPostResult OkFromAnswer(string body)
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(body);
-                var root = doc.RootElement;
-                return SocialPostResult.Ok(
-                    root.TryGetProperty("id", out var id) ? id.ToString() : null,
-                    root.TryGetProperty("url", out var url) ? url.GetString() : null);
-            }
-            catch
-            {
-                return SocialPostResult.Ok();
             }
         }
 
