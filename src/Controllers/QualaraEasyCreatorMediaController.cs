@@ -53,8 +53,8 @@ public class QualaraEasyCreatorMediaController : AdminController
     {
         if (!_features.PluginActive)
         {
-            ViewBag.EcInactiveTitle = T("Plugins.QUALARA.EasyCreator.Feature.FileManagerDisabledTitle").Value;
-            ViewBag.EcInactiveBody  = T("Plugins.QUALARA.EasyCreator.Feature.MediaManagerDisabled").Value;
+            ViewBag.EcInactiveTitle = T("Plugins.QUALARA.EasyCreator.Feature.PluginInactiveTitle").Value;
+            ViewBag.EcInactiveBody  = T("Plugins.QUALARA.EasyCreator.Feature.PluginInactiveBody").Value;
             context.Result = View("EcInactive");
             return;
         }

@@ -16,6 +16,9 @@ namespace QUALARA.EasyCreator.Extensions
         private static readonly Regex Blocks = new(@"<(script|style)\b[^>]*>.*?</\1\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
         private static readonly Regex Tags = new(@"<[^>]+>", RegexOptions.Compiled);
         private static readonly Regex Spaces = new(@"\s+", RegexOptions.Compiled);
+        private static readonly Regex DivTags = new(@"<div\b[^>]*>|</div\s*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex LocBlock = new(@"\bclass\s*=\s*[""'][^""']*(?<![\w-])ec-loc(?![\w-])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex LangVariant = new(@"\bdata-ec-lang\s*=", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
         /// Splits the raw tag string at commas, semicolons and line breaks; null gives no tags, and
@@ -48,7 +51,8 @@ namespace QUALARA.EasyCreator.Extensions
         }
 
         /// <summary>
-        /// The stored excerpt when there is one; otherwise the text of the HTML, cut at a word
+        /// The stored excerpt when there is one; otherwise the text of the HTML as a visitor sees it
+        /// without a language class (of each .ec-loc block its first language only), cut at a word
         /// boundary to maxLength with an ellipsis. Null when neither has text.
         /// </summary>
         public static string GetExcerptOrAuto(this string excerpt, string html, int maxLength = 200)
@@ -56,12 +60,44 @@ namespace QUALARA.EasyCreator.Extensions
             if (!string.IsNullOrWhiteSpace(excerpt)) return excerpt.Trim();
             if (string.IsNullOrWhiteSpace(html)) return null;
 
-            var text = Spaces.Replace(WebUtility.HtmlDecode(Tags.Replace(Blocks.Replace(html, " "), " ")), " ").Trim();
+            var text = Spaces.Replace(WebUtility.HtmlDecode(Tags.Replace(Blocks.Replace(FirstLanguageOnly(html), " "), " ")), " ").Trim();
             if (text.Length == 0) return null;
             if (text.Length <= maxLength) return text;
 
             var cut = text.LastIndexOf(' ', Math.Max(0, maxLength - 1));
             return (cut > maxLength / 2 ? text.Substring(0, cut) : text.Substring(0, maxLength)).TrimEnd() + "…";
+        }
+
+        /// <summary>
+        /// Drops every data-ec-lang variant of an .ec-loc block but its first, the one the
+        /// composer's CSS shows by default.
+        /// </summary>
+        private static string FirstLanguageOnly(string html)
+        {
+            var sb = new StringBuilder(html.Length);
+            var isLoc = new List<bool>();   // per open div: whether it is an .ec-loc block
+            var variants = new List<int>(); // per open div: language variants met directly inside
+            var skipFrom = -1;              // depth of the variant being dropped
+            var pos = 0;
+            foreach (Match m in DivTags.Matches(html))
+            {
+                if (skipFrom < 0) sb.Append(html, pos, m.Index - pos);
+                pos = m.Index + m.Length;
+                if (m.Value[1] == '/')
+                {
+                    if (isLoc.Count > 0) { isLoc.RemoveAt(isLoc.Count - 1); variants.RemoveAt(variants.Count - 1); }
+                    if (skipFrom < 0) sb.Append(m.Value);
+                    else if (isLoc.Count == skipFrom) skipFrom = -1;
+                    continue;
+                }
+                if (skipFrom < 0 && isLoc.Count > 0 && isLoc[^1] && LangVariant.IsMatch(m.Value) && variants[^1]++ > 0)
+                    skipFrom = isLoc.Count;
+                isLoc.Add(LocBlock.IsMatch(m.Value));
+                variants.Add(0);
+                if (skipFrom < 0) sb.Append(m.Value);
+            }
+            if (skipFrom < 0) sb.Append(html, pos, html.Length - pos);
+            return sb.ToString();
         }
 
         /// <summary>

@@ -98,6 +98,21 @@ public class BlogTests
         Assert.Contains("word word", await page.Content.ReadAsStringAsync());
     }
 
+    /// <summary>Baked text of a story with English and German, as the composer writes it (nested divs, a button bar).</summary>
+    internal const string TwoLanguageHtml = "<div class=\"ec-node\"><div class=\"ec-loc\"><div data-ec-lang=\"en\"><p>Our coats</p><div><p>Warm wool</p></div></div><div data-ec-lang=\"de\"><p>Unsere Mäntel</p><div><p>Warme Wolle</p></div></div></div></div>"
+        + "<div class=\"ec-loc ec-loc-btn\"><div data-ec-lang=\"en\"><a>Shop now</a></div><div data-ec-lang=\"de\"><a>Jetzt kaufen</a></div></div>";
+
+    [Fact]
+    public async Task A_two_language_entry_without_excerpt_is_teased_with_its_first_language_only()
+    {
+        using var factory = Open();
+        await AddEntryAsync(factory, "coats", new DateTime(2024, 1, 1), set: s => s.HtmlCache = TwoLanguageHtml);
+
+        var list = await factory.CreateClient().GetStringAsync("/blog");
+
+        Assert.Contains("<p class=\"ec-blog-excerpt\">Our coats Warm wool Shop now</p>", list);
+    }
+
     [Fact]
     public async Task Entries_are_listed_by_tag_slug_and_by_month_and_a_bad_month_shows_the_whole_list()
     {

@@ -47,7 +47,7 @@ public class CatalogBlockTests
     private static Task<int> CategoryIdAsync(StandInFactory factory, string name)
         => factory.GetAsync(sp => sp.GetRequiredService<SmartDbContext>().Categories.Where(c => c.Name == name).Select(c => c.Id).FirstAsync());
 
-    private static List<string> ShownProducts(string html)
+    internal static List<string> ShownProducts(string html)
         => Regex.Matches(html, "<span class=\"ec-product-name\">([^<]*)</span>").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
 
     [Fact]

@@ -220,6 +220,33 @@ public class LayoutEditorTests
         Assert.Equal(saved.HtmlCache, again.HtmlCache);
     }
 
+    [Fact]
+    public async Task The_page_adds_and_sets_up_a_product_list_and_picks_an_image_through_the_media_manager()
+    {
+        using var factory = new StandInFactory().WithLicense();
+        var client = await factory.CreateAdminClientAsync();
+        var products = await factory.GetAsync(sp => sp.GetRequiredService<SmartDbContext>().Products.Where(p => p.Name == "Smart Watch" || p.Name == "Classic T-Shirt").ToDictionaryAsync(p => p.Name, p => p.Id));
+        var img = await SaveMediaAsync(factory, "pic.png", Png);
+        var id = await CreateStoryAsync(factory, "catalog", setup: s => s.WidgetZones = "home_page_top", layout: d => d.Root.Children.Add(Panel("pic", "image")));
+
+        var form = await OpenAsync(client, id);
+        foreach (var type in new[] { "productlist", "warengruppe", "hersteller", "productdetail", "newsletter", "script" })
+            Assert.Contains($"value=\"add:root:{type}\"", form.Html);
+        Assert.Contains("data-field=\"Root_Children_0__Content_ImageId\" data-url=\"/Admin/crseasycreator/media/index?pickMode=True&amp;multiSelect=False&amp;typeFilter=image\"", form.Html);
+        form.Set("Root.Children[0].Content.ImageId", img.ToString()); // what the picker puts into the field
+        var location = (await form.PostAsync(client, "savelayout", ("command", "add:root:productlist"))).Headers.Location!.ToString();
+        form = await OpenAsync(client, id, location[location.IndexOf('?')..]);
+        var list = form.Prefix(Regex.Match(location, "open=([^&]+)").Groups[1].Value);
+        form.Set(list + ".Content.PickingType", "manual").Set(list + ".Content.ManualProductIdsCsv", $"{products["Smart Watch"]},{products["Classic T-Shirt"]}").Set(list + ".Content.Columns", "2");
+        await form.PostAsync(client, "savelayout", ("command", "save"));
+
+        var html = await factory.CreateClient().GetStringAsync("/");
+        Assert.Equal(new[] { "Smart Watch", "Classic T-Shirt" }, CatalogBlockTests.ShownProducts(html));
+        Assert.DoesNotContain("Plugins.QUALARA.EasyCreator.", form.Html);
+        Assert.Contains("grid-template-columns:repeat(2,", html);
+        Assert.Equal(img, LayoutJsonIo.Parse((await LoadStoryAsync(factory, id)).LayoutJson).Root.Children.Single(c => c.Id == "pic").Content.ImageId);
+    }
+
     [Theory]
     [InlineData("save", "a,b,c[d,e[f]]")]
     [InlineData("add:nope:text", "+,a,b,c[d,e[f]]")]          // unknown target adds to the root

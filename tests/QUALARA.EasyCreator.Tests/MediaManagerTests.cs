@@ -79,15 +79,15 @@ public class MediaManagerTests
     // ── Gate ──────────────────────────────────────────────────────────
 
     [Fact]
-    public async Task Without_a_licence_the_media_manager_shows_the_inactive_page_with_the_media_texts()
+    public async Task Without_a_licence_the_media_manager_shows_the_plugin_inactive_page()
     {
         using var media = await Media.StartAsync(new StandInFactory());
 
         var html = await media.Client.GetStringAsync(Base + "index");
         var folders = await media.Client.PostAsync(Base + "folders", new FormUrlEncodedContent([]));
 
-        Assert.Contains("The media manager is switched off", html);
-        Assert.Contains("Switch on the media manager on the configuration page", html);
+        Assert.Contains("EasyCreator is inactive", html);
+        Assert.DoesNotContain("The media manager is switched off", html);
         Assert.DoesNotContain("id=\"mm-tree\"", html);
         Assert.Contains("id=\"ec-inactive-title\"", await folders.Content.ReadAsStringAsync());
     }

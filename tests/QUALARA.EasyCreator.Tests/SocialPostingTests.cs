@@ -188,6 +188,17 @@ public class SocialPostingTests
     }
 
     [Fact]
+    public async Task A_two_language_story_without_excerpt_is_teased_with_its_first_language_only()
+    {
+        using var factory = new StandInFactory().WithLicense();
+        var story = await AddStoryAsync(factory, "coats", DateTime.UtcNow, s => s.HtmlCache = BlogTests.TwoLanguageHtml);
+
+        var request = await ComposeAsync(factory, story, new SocialChannelAccount { Channel = "LinkedIn", MessageTemplate = "{teaser}" });
+
+        Assert.Equal("Our coats Warm wool Shop now", request.Message);
+    }
+
+    [Fact]
     public async Task The_featured_media_comes_before_the_first_image_and_only_x_messages_are_cut_to_280()
     {
         using var factory = new StandInFactory().WithLicense();
