@@ -161,6 +161,12 @@ namespace QUALARA.EasyCreator.Components
                     query = query.WithCategoryIds(featuredOnly, cfg.CategoryId);
                 }
             }
+            else if (featuredOnly == true && cfg.ManufacturerId <= 0)
+            {
+                // Without a category or brand, "top" takes the products featured in any category.
+                var categoryIds = await _db.Categories.Where(c => !c.Deleted).Select(c => c.Id).ToArrayAsync();
+                query = query.WithCategoryIds(featuredOnly, categoryIds);
+            }
 
             // At least one item is fetched. In a non-slider grid the count is capped to fill the
             // rows, e.g. MaxItems 12, Rows 2, Columns 4 gives 8.

@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Smartstore.Core.Catalog.Products;
 using Smartstore.Core.Data;
+using Smartstore.Core.Stores;
 using Smartstore.Web.Components;
 using Smartstore.Web.Controllers;
 using Smartstore.Web.Models.Catalog;
@@ -21,12 +22,17 @@ namespace QUALARA.EasyCreator.Components
         private readonly SmartDbContext _db;
         private readonly CatalogHelper _catalogHelper;
         private readonly IViewInvoker _viewInvoker;
+        private readonly IAclService _aclService;
+        private readonly IStoreMappingService _storeMappingService;
 
-        public EasyProductDetailViewComponent(SmartDbContext db, CatalogHelper catalogHelper, IViewInvoker viewInvoker)
+        public EasyProductDetailViewComponent(SmartDbContext db, CatalogHelper catalogHelper, IViewInvoker viewInvoker,
+            IAclService aclService, IStoreMappingService storeMappingService)
         {
             _db = db;
             _catalogHelper = catalogHelper;
             _viewInvoker = viewInvoker;
+            _aclService = aclService;
+            _storeMappingService = storeMappingService;
         }
 
         public async Task<IViewComponentResult> InvokeAsync(CatalogPanelConfig cfg)
@@ -40,8 +46,10 @@ namespace QUALARA.EasyCreator.Components
                 .IncludeManufacturers()
                 .Where(p => p.Id == productId)
                 .FirstOrDefaultAsync();
-            // Deleted or unpublished products render nothing.
+            // Deleted or unpublished products render nothing, nor do products the customer's ACL or
+            // the store mapping hides.
             if (product == null || product.Deleted || !product.Published) return Content(string.Empty);
+            if (!await _aclService.AuthorizeAsync(product) || !await _storeMappingService.AuthorizeAsync(product)) return Content(string.Empty);
 
             var model = await _catalogHelper.MapProductDetailsPageModelAsync(product, new ProductVariantQuery());
 

@@ -268,7 +268,7 @@ namespace QUALARA.EasyCreator.Controllers
 
             foreach (var raw in tagSource)
             {
-                foreach (var t in BlogTextExtensions.ParseTags(raw))
+                foreach (var t in BlogTextExtensions.ParseTags(raw).DistinctBy(BlogTextExtensions.SlugifyTag))
                 {
                     var slug = BlogTextExtensions.SlugifyTag(t);
                     // Tags whose slug comes out empty cannot be linked and are left out of the
@@ -277,7 +277,7 @@ namespace QUALARA.EasyCreator.Controllers
 
                     // Keyed by slug, case-insensitive, so "Summer Sale" and "summer sale" merge
                     // into one entry; the first spelling seen is kept as the display name. Each
-                    // occurrence in each story adds one.
+                    // story adds one per slug, however often it lists the tag.
                     tally[slug] = tally.TryGetValue(slug, out var e)
                         ? (e.name, e.count + 1)
                         : (t, 1);

@@ -347,6 +347,9 @@ namespace QUALARA.EasyCreator.Controllers
                     // After a removal, the editor reopens on the previous page, or on page 0 when
                     // the first page was removed.
                     gotoPage = Math.Max(0, pageIndex - 1);
+                    // The next page has moved into the removed page's slot, so no page is skipped
+                    // when the keys of the other pages are collected below.
+                    pageIndex = -1;
                 }
             }
             else if (cmd.StartsWith("gotopage:", StringComparison.OrdinalIgnoreCase))

@@ -52,8 +52,12 @@ public partial class EasyStoryAdminController : AdminController
         return candidates.Where(s => EmbedsStory(s.LayoutJson, storyId)).ToList();
     }
 
+    // The root and, for a slider, each of its pages.
     private static bool EmbedsStory(string layoutJson, int storyId)
-        => WalkEmbed(LayoutJsonIo.Parse(layoutJson).Root, storyId);
+    {
+        var doc = LayoutJsonIo.Parse(layoutJson);
+        return WalkEmbed(doc.Root, storyId) || (doc.Pages?.Any(p => WalkEmbed(p, storyId)) ?? false);
+    }
 
     private static bool WalkEmbed(LayoutNode node, int storyId)
     {

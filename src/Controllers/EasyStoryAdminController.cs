@@ -340,11 +340,10 @@ public partial class EasyStoryAdminController : AdminController
         if (BlockIfStoryFeatureOff(story) is { } storyGate) return storyGate;
 
         // StoryType bleibt beim Editieren fest (Typ-Wechsel zerstört evtl. Block-Inhalte).
-        var lockedType = story.StoryType;
+        // MapToEntity copies the type from the model and judges the widget zones by it, so the
+        // stored type is put into the model first.
+        model.StoryType = story.StoryType;
         MapToEntity(model, story);
-        // MapToEntity copies the type from the model, so the stored type is written back here to
-        // keep it fixed.
-        story.StoryType = lockedType;
 
         await _storyService.UpdateAsync(story);
         await _storyService.SavePageSlugAsync(story, model.SeName);

@@ -652,12 +652,14 @@ public class QualaraEasyCreatorMediaController : AdminController
                 if (hasSelectedTags)
                 {
                     // Tags that do not exist yet are created and saved before being assigned, so
-                    // that they have ids for the Id comparison further down.
+                    // that they have ids for the Id comparison further down. Existing tags are
+                    // found whatever their case, so "sale" reuses the stored "Sale".
+                    var lowerNames = selectedTagNames.Select(x => x.ToLowerInvariant()).ToList();
                     var tags = await _db.MediaTags
-                        .Where(x => selectedTagNames.Contains(x.Name))
+                        .Where(x => lowerNames.Contains(x.Name.ToLower()))
                         .ToListAsync();
 
-                    existingTags = tags.ToDictionarySafe(x => x.Name);
+                    existingTags = tags.ToDictionarySafe(x => x.Name, StringComparer.OrdinalIgnoreCase);
 
                     var newTags = selectedTagNames
                         .Where(x => !existingTags.ContainsKey(x))

@@ -37,14 +37,15 @@ namespace QUALARA.EasyCreator.Services
             // with the tags explicitly allowed), so lift every embedded style
             // block out, run it through CSS sanitizing, and re-insert it after.
             List<string> styleBlocks = null;
-            // Each style block is replaced by an indexed marker like "crsstyleblock0placeholder"
-            // that the HTML sanitizer passes through as text, then swapped back for its
-            // CSS-sanitized copy.
+            // Each style block is replaced by an indexed marker element like
+            // <span data-crsstyleblock="0"></span> that the HTML sanitizer keeps, then swapped back
+            // for its CSS-sanitized copy. Typed as text or standing in an attribute value, the
+            // marker comes out of the sanitizer escaped, so only a real element is swapped.
             var withoutStyles = _styleBlockRx.Replace(rawHtml, m =>
             {
                 (styleBlocks ??= new List<string>()).Add(
                     "<style>" + this.SanitizeCss(ExtractStyleInner(m.Value)) + "</style>");
-                return "crsstyleblock" + (styleBlocks.Count - 1) + "placeholder";
+                return StyleMarker(styleBlocks.Count - 1);
             });
 
             var sanitized = GetSanitizer().Sanitize(withoutStyles);
@@ -52,12 +53,13 @@ namespace QUALARA.EasyCreator.Services
             {
                 for (var i = 0; i < styleBlocks.Count; i++)
                 {
-                    // Marker text typed into the source HTML would also be replaced here.
-                    sanitized = sanitized.Replace("crsstyleblock" + i + "placeholder", styleBlocks[i]);
+                    sanitized = sanitized.Replace(StyleMarker(i), styleBlocks[i]);
                 }
             }
             return sanitized;
         }
+
+        private static string StyleMarker(int index) => "<span data-crsstyleblock=\"" + index + "\"></span>";
 
         private static string ExtractStyleInner(string styleTag)
         {

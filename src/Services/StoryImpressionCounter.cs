@@ -110,9 +110,10 @@ namespace QUALARA.EasyCreator.Services
 
         public void Dispose()
         {
-            // The timer is stopped first so no tick races the final flush; the wait is capped at 2
-            // s so shutdown cannot hang.
+            // The timer is stopped first so no tick races the final flush, and a flush a tick has
+            // already started is waited for; each wait is capped at 2 s so shutdown cannot hang.
             _timer?.Dispose();
+            SpinWait.SpinUntil(() => Volatile.Read(ref _flushing) == 0, TimeSpan.FromSeconds(2));
             // Best-effort final flush so a shutdown doesn't lose recent
             // impressions sitting in memory.
             try { FlushAsync().Wait(TimeSpan.FromSeconds(2)); }

@@ -58,10 +58,12 @@ public class CatalogBlockTests
         var watch = await ProductIdAsync(factory, "Smart Watch");
         var drone = await ProductIdAsync(factory, "Prototype Drone");
         var jacket = await ProductIdAsync(factory, "Denim Jacket");
+        var membersBook = await ProductIdAsync(factory, "Members Edition Book");
         await CreateStoryAsync(factory, "home_page_top",
             Panel("productlist", new NodeContent { PickingType = "manual", ManualProductIds = new() { watch, drone, shirt }, Columns = 3 }),
             Panel("hersteller", new NodeContent { Columns = 2, AsSlider = true, SliderInterval = 5 }),
             Panel("productdetail", new NodeContent { ProductId = jacket }),
+            Panel("productdetail", new NodeContent { ProductId = membersBook }),
             Panel("newsletter", new NodeContent()));
 
         var html = await factory.CreateClient().GetStringAsync("/");
@@ -72,6 +74,7 @@ public class CatalogBlockTests
         foreach (var brand in new[] { "Acme", "Globex", "Initech" })
             Assert.Contains($"<span class=\"ec-brand-name\">{brand}</span>", html);
         Assert.Contains($"<div class=\"pd\" data-product-id=\"{jacket}\">", html);
+        Assert.DoesNotContain($"data-product-id=\"{membersBook}\"", html); // ACL-restricted: not for a guest
         Assert.Contains("class=\"ec-newsletter-form\"", html);
         Assert.DoesNotContain("ec-catalog-ph", html);
         Assert.DoesNotContain("Prototype Drone", html);
@@ -84,6 +87,7 @@ public class CatalogBlockTests
         { "latest", null, 3, new[] { "Classic T-Shirt", "Striped T-Shirt", "Denim Jacket" } },
         { "latest", "Electronics", 12, new[] { "Wireless Headphones", "Smart Watch" } },
         { "top", "Electronics", 12, new[] { "Wireless Headphones" } },
+        { "top", null, 12, new[] { "Classic T-Shirt", "Denim Jacket", "Wireless Headphones", "Studio Monitor" } },
         { "random", "Books", 5, new[] { "Cookbook" } },
         { "deeplatest", "Electronics", 12, new[] { "Wireless Headphones", "Smart Watch", "Studio Monitor" } },
         { "deeptop", "Electronics", 12, new[] { "Wireless Headphones", "Studio Monitor" } },

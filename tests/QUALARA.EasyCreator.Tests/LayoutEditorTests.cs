@@ -365,6 +365,7 @@ public class LayoutEditorTests
         { "text", "Text=Hi <b>", "<p class=\"ec-text\">Hi &lt;b&gt;</p>" },
         { "textblock", "Title=Big news", "class=\"ec-tb-title\"" },
         { "html", "Html=<p>Raw <em>html</em></p>", "<p>Raw <em>html</em></p>" },
+        { "html", "Html=<p title=\"crsstyleblock0placeholder\">x</p><style>.a{font-family:\"A\"}</style>", "<p title=\"crsstyleblock0placeholder\">x</p><style>.a{font-family:\"A\"}</style>" }, // marker-like text stays text
         { "html", "Html=<span><i class=\"bi bi-star-fill\"></i></span>", "<svg class=\"bi bi-star-fill\"" }, // icon from the bootstrap-icons sprite
         { "blog", "Html=<p>Blog body</p>", "<p>Blog body</p>" },
         { "image", "ImageId={img}", "<img class=\"ec-img" },
@@ -397,6 +398,41 @@ public class LayoutEditorTests
         await form.PostAsync(client, "savelayout", ("command", "save"));
 
         Assert.Contains(expected, (await LoadStoryAsync(factory, id)).HtmlCache);
+    }
+
+    [Fact]
+    public async Task A_background_colour_goes_into_the_stylesheet_as_rgba_as_typed_or_else_transparent()
+    {
+        using var factory = new StandInFactory().WithLicense();
+        static LayoutNode Coloured(string id, string colour)
+        {
+            var n = Panel(id, "text", c => c.Text = id);
+            n.Style.BgColor = colour;
+            return n;
+        }
+        var id = await CreateStoryAsync(factory, "colours", layout: d => d.Root.Children.AddRange(new[] { Coloured("a", "#ff8000"), Coloured("b", "#abc"), Coloured("c", "#abc}.x{color:red") }));
+
+        var css = (await LoadStoryAsync(factory, id)).CssCache;
+
+        Assert.Contains("background-color:rgba(255,128,0,1.00)", css);
+        Assert.Contains("background-color:#abc", css);
+        Assert.Contains("background-color:transparent", css);
+        Assert.DoesNotContain(".x{color:red", css);
+    }
+
+    [Fact]
+    public void Ids_are_made_unique_on_the_slider_pages_too_and_a_root_mirroring_the_first_page_keeps_its_ids()
+    {
+        var doc = LayoutDocument.NewEmpty();
+        doc.Root.Children.Add(Panel("a", "text"));
+        doc.Pages = new() { Container("root", Panel("a", "text"), Panel(null, "text")), Container("root", Panel("a", "text")) };
+
+        Assert.True(NodeTree.EnsureUniqueIds(doc));
+        var ids = doc.Pages.SelectMany(p => p.Children).Select(c => c.Id).ToList();
+
+        Assert.Equal("a", ids[0]);
+        Assert.Equal(3, ids.Distinct().Count(id => !string.IsNullOrEmpty(id)));
+        Assert.Equal(("a", "root", "root"), (doc.Root.Children[0].Id, doc.Pages[0].Id, doc.Pages[1].Id));
     }
 
     [Theory]

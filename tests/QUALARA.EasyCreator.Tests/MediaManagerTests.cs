@@ -350,6 +350,8 @@ public class MediaManagerTests
         var saved = await media.PostAsync("savefile", ("Ids", id), ("Title", "T"), ("Alt", "A"), ("Comment", "C"),
             ("SelectedTags", " Sale "), ("SelectedTags", "sale"), ("SelectedTags", "new"),
             ("Locales[0].LanguageId", german), ("Locales[0].Title", "Titel"), ("Locales[0].Alt", "Alternativ"));
+        // Existing tags are found whatever the case of the posted names.
+        await media.PostAsync("savefile", ("Ids", id), ("Title", "T"), ("Alt", "A"), ("Comment", "C"), ("SelectedTags", "sale"), ("SelectedTags", "NEW"));
         var edit = (await media.GetJsonAsync($"editfile?id={id}"))["file"]!;
         var tags = await media.GetJsonAsync("tags?selectedIds=" + (int)edit["tags"]![0]!["id"]!);
         var locale = edit["locales"]!.First(x => (int)x["languageId"]! == german);

@@ -155,8 +155,8 @@ public class SocialPostingTests
             return await db.SaveChangesAsync();
         });
         var creds = new Dictionary<string, string> { ["url"] = webhook.Url + "/hook" };
-        var a1 = await AddAccountAsync(factory, "webhook", "facebook", creds, storeId: first);
-        var a2 = await AddAccountAsync(factory, "webhook", "facebook", creds, storeId: second);
+        var a1 = await AddAccountAsync(factory, "webhook", "facebook", new() { ["url"] = webhook.Url + "/first" }, storeId: first);
+        var a2 = await AddAccountAsync(factory, "webhook", "facebook", new() { ["url"] = webhook.Url + "/second" }, storeId: second);
         var all = await AddAccountAsync(factory, "webhook", "facebook", creds, storeId: 0);
         await AddAccountAsync(factory, "webhook", "facebook", creds, enabled: false);
 
@@ -169,6 +169,10 @@ public class SocialPostingTests
             (all.Id, onlyFirst.Id), (all.Id, onlySecond.Id), (all.Id, everywhere.Id)
         }.Order().ToList();
         Assert.Equal(expected, pairs);
+        // Each store's account links to its own store.
+        IEnumerable<string> Urls(string path) => webhook.Received.Where(r => r.Path == path).Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("url").GetString()).Order();
+        Assert.Equal(new[] { StoreUrl + "/everywhere", StoreUrl + "/only-first" }, Urls("/first"));
+        Assert.Equal(new[] { "http://127.0.0.1:5099/everywhere", "http://127.0.0.1:5099/only-second" }, Urls("/second"));
     }
 
     [Theory]

@@ -136,10 +136,25 @@ public class StoryAdminTests
             return await db.SaveChangesAsync();
         });
         var host = await CreateStoryAsync(factory, "host", layoutHtml: "", embeds: page.ToString());
+        var slider = await CreateStoryAsync(factory, "slider", StoryType.Slider);
+        await factory.GetAsync(async sp =>
+        {
+            // The slider embeds the page on its second page only.
+            var doc = LayoutDocument.NewEmpty();
+            var embed = LayoutNode.NewPanel("e1", "html");
+            embed.Content.EmbedStoryId = page;
+            doc.Pages = new() { LayoutNode.NewContainer("root"), LayoutNode.NewContainer("root") };
+            doc.Pages[1].Children.Add(embed);
+            await sp.GetRequiredService<IEasyStoryService>().SaveLayoutAsync(slider, doc, false, false, false);
+            return 0;
+        });
 
         await PostAsync(client, $"delete/{page}", new());
         var refused = await (await client.GetAsync(Base + "list?reset=1")).Content.ReadAsStringAsync();
         await PostAsync(client, $"delete/{host}", new());
+        await PostAsync(client, $"delete/{page}", new());
+        var refusedBySlider = await (await client.GetAsync(Base + "list?reset=1")).Content.ReadAsStringAsync();
+        await PostAsync(client, $"delete/{slider}", new());
         await PostAsync(client, $"delete/{page}", new());
         var left = await factory.GetAsync(async sp =>
         {
@@ -149,6 +164,7 @@ public class StoryAdminTests
         });
 
         Assert.Contains("it is embedded in host", refused);
+        Assert.Contains("it is embedded in slider", refusedBySlider);
         Assert.Equal((0, 0, 0), left);
     }
 

@@ -107,6 +107,28 @@ public class TemplateTests
         Assert.Contains("page=" + openedPage, response.Headers.Location!.ToString());
     }
 
+    [Fact]
+    public async Task Removing_a_page_keeps_the_stored_panel_of_the_page_that_moves_into_its_place()
+    {
+        using var factory = new StandInFactory().WithLicense();
+        var client = await factory.CreateAdminClientAsync();
+        var id = await CreateStoryAsync(factory, "pages", StoryType.Slider);
+        await factory.GetAsync(async sp =>
+        {
+            var doc = LayoutDocument.NewEmpty();
+            doc.Pages = new[] { "A", "B" }.Select(t => Container("root", Panel("p" + t, "html", c => c.Html = "<p>" + t + "</p>"))).ToList();
+            await sp.GetRequiredService<IEasyStoryService>().SaveLayoutAsync(id, doc, false, false, false);
+            return 0;
+        });
+        Task<int> PanelIdAsync() => factory.GetAsync(sp => sp.GetRequiredService<SmartDbContext>().QualaraEasyCreatorPanels().Where(p => p.StoryId == id && p.NodeKey == "pB").Select(p => p.Id).SingleAsync());
+
+        await (await OpenAsync(client, id)).PostAsync(client, "savelayout", ("command", "save"));
+        var before = await PanelIdAsync();
+        await (await OpenAsync(client, id)).PostAsync(client, "savelayout", ("command", "removepage"));
+
+        Assert.Equal(before, await PanelIdAsync());
+    }
+
     // ---------------------------------------------------------------- container
 
     [Fact]

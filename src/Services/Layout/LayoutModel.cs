@@ -463,6 +463,16 @@ namespace QUALARA.EasyCreator.Services.Layout
             }
             seen.Add("root");
             Walk(doc.Root);
+            if (doc.Pages != null)
+            {
+                // A slider's pages share one id space of their own, since its root may still
+                // mirror the first page.
+                seen = new HashSet<string>(StringComparer.Ordinal) { "root" };
+                foreach (var p in doc.Pages)
+                {
+                    Walk(p);
+                }
+            }
             return changed;
         }
 

@@ -233,8 +233,9 @@ namespace QUALARA.EasyCreator.Services.Layout
             if (string.IsNullOrWhiteSpace(hex)) return "transparent";
             string h = hex.TrimStart('#');
             opacity = Math.Clamp(opacity, 0.0, 1.0);
-            // Only six-digit hex is turned into rgba; other forms such as three-digit hex pass
-            // through unchanged and ignore the opacity.
+            // Only six-digit hex is turned into rgba; other forms such as three-digit hex or a
+            // colour name pass through unchanged and ignore the opacity, and anything else than
+            // letters and digits after the '#' becomes transparent, so it cannot end the rule.
             if (h.Length == 6
                 && int.TryParse(h.Substring(0, 2), NumberStyles.HexNumber, null, out int r)
                 && int.TryParse(h.Substring(2, 2), NumberStyles.HexNumber, null, out int g)
@@ -243,7 +244,7 @@ namespace QUALARA.EasyCreator.Services.Layout
                 // For example "#ff8000" at 0.5 gives rgba(255,128,0,0.50).
                 return $"rgba({r},{g},{b},{opacity.ToString("0.00", CultureInfo.InvariantCulture)})";
             }
-            return hex;
+            return h.All(char.IsLetterOrDigit) ? hex : "transparent";
         }
     }
 

@@ -48,8 +48,11 @@ public class SocialPostComposer : ISocialPostComposer
         var title = story.Title.NullEmpty() ?? story.SystemName ?? ("#" + story.Id);
         var teaser = story.Excerpt.GetExcerptOrAuto(story.HtmlCache);
         var tags = story.Tags.ParseTags();
-        var url = await BuildAbsoluteUrlAsync(story, channel);
-        var image = await BuildImageUrlAsync(story);
+        // Links point at the account's own store; an account for every store (0) or for a store
+        // that is gone uses the current one.
+        var store = _storeContext.GetAllStores().FirstOrDefault(s => s.Id == account.StoreId) ?? _storeContext.CurrentStore;
+        var url = await BuildAbsoluteUrlAsync(story, channel, store);
+        var image = await BuildImageUrlAsync(story, store);
 
         // Hyphens are removed so that "summer-sale" becomes "#summersale". Tags that slugify to
         // nothing leave a bare "#" of length 1, which is dropped.
@@ -89,14 +92,14 @@ public class SocialPostComposer : ISocialPostComposer
         };
     }
 
-    private async Task<string> BuildAbsoluteUrlAsync(EasyStory story, string channel)
+    private async Task<string> BuildAbsoluteUrlAsync(EasyStory story, string channel, Store store)
     {
         var slug = await _urlService.GetActiveSlugAsync(story.Id, "EasyStory");
         // Without an active slug there is no link at all, and no UTM tail is added.
         if (string.IsNullOrEmpty(slug)) return null;
 
         // With no store URL the result is root-relative, e.g. "/my-story".
-        var baseUrl = _storeContext.CurrentStore?.Url?.TrimEnd('/') ?? string.Empty;
+        var baseUrl = store?.Url?.TrimEnd('/') ?? string.Empty;
         var rel = baseUrl + "/" + slug.TrimStart('/');
 
         // Optional UTM tail from settings; {channel} is replaced with the channel name.
@@ -112,22 +115,22 @@ public class SocialPostComposer : ISocialPostComposer
         return rel;
     }
 
-    private async Task<string> BuildImageUrlAsync(EasyStory story)
+    private async Task<string> BuildImageUrlAsync(EasyStory story, Store store)
     {
         // Pref 1: explicit featured-media attachment (admin-set).
         if (story.FeaturedMediaFileId is > 0)
         {
             var file = await _mediaService.GetFileByIdAsync(story.FeaturedMediaFileId.Value);
             var url = file?.GetUrl(0, string.Empty);
-            return url.HasValue() ? MakeAbsolute(url) : null;
+            return url.HasValue() ? MakeAbsolute(url, store) : null;
         }
 
         // Pref 2: first <img> or url(...) across HTML + CSS.
         var firstUrl = BlogTextExtensions.ExtractFirstImageUrl(story.HtmlCache, story.CssCache);
-        return firstUrl.IsEmpty() ? null : MakeAbsolute(firstUrl);
+        return firstUrl.IsEmpty() ? null : MakeAbsolute(firstUrl, store);
     }
 
-    private string MakeAbsolute(string relativeOrAbsolute)
+    private string MakeAbsolute(string relativeOrAbsolute, Store store)
     {
         if (relativeOrAbsolute.IsEmpty()) return null;
         // Only http and https are treated as absolute. Protocol-relative "//host/x" would get the
@@ -136,7 +139,7 @@ public class SocialPostComposer : ISocialPostComposer
             || relativeOrAbsolute.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             return relativeOrAbsolute;
 
-        var baseUrl = _storeContext.CurrentStore?.Url?.TrimEnd('/') ?? string.Empty;
+        var baseUrl = store?.Url?.TrimEnd('/') ?? string.Empty;
         return baseUrl + "/" + relativeOrAbsolute.TrimStart('/');
     }
 }

@@ -66,7 +66,7 @@ public class TemplatePackageService : ITemplatePackageService
                 // Prefixing the old id keeps entry names unique when two files share a name.
                 var entryName = "media/" + file.Id + "__" + SafeName(file.Name);
                 // A file that cannot be read is skipped and left out of the manifest, so the
-                // import leaves its references unmapped.
+                // import leaves its references unmapped; a cancelled export ends here.
                 try
                 {
                     using var src = await file.OpenReadAsync();
@@ -74,7 +74,7 @@ public class TemplatePackageService : ITemplatePackageService
                     using var es = entry.Open();
                     await src.CopyToAsync(es, ct);
                 }
-                catch { continue; }
+                catch when (!ct.IsCancellationRequested) { continue; }
 
                 manifest.Media.Add(new TemplateManifestMedia
                 {
