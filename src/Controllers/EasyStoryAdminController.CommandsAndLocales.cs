@@ -68,7 +68,7 @@ namespace QUALARA.EasyCreator.Controllers
                     var target = NodeTree.Find(doc.Root, p[1]) ?? doc.Root;
                     // Root is 0, so a target at depth 3 already sits on the fourth level and may
                     // not get another container. An unknown id fell back to root above and passes.
-                    if (DepthOf(doc.Root, target.Id, 0) >= 3) break; // 4 levels max
+                    if (DepthOf(doc.Root, target.Id, 0) >= MaxDepth - 1) break;
                     var n = LayoutNode.NewContainer(NodeTree.NewId());
                     SetFreeDefaults(n, target.Children.Count, 420, 260);
                     target.Children.Insert(0, n);

@@ -50,7 +50,7 @@ namespace QUALARA.EasyCreator.Models
                 {
                     return 1;
                 }
-                return Math.Max(1, (int)Math.Ceiling((double)TotalCount / (double)PageSize));
+                return Math.Max(1, (int)Math.Ceiling((double)TotalCount / PageSize));
             }
         }
     }

@@ -14,7 +14,7 @@ using Smartstore.Core.Data;
 
 namespace QUALARA.EasyCreator.Tests;
 
-/// <summary>Issue 8: catalog blocks in stories, the add-to-cart link and the frame proxy.</summary>
+/// <summary>Catalog blocks in stories, the add-to-cart link and the frame proxy.</summary>
 public class CatalogBlockTests
 {
     /// <summary>Creates a published widget story in the zone whose layout holds the given panels (through the module's services).</summary>

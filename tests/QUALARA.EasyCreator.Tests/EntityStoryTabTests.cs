@@ -8,7 +8,7 @@ using Smartstore.Core.Data;
 
 namespace QUALARA.EasyCreator.Tests;
 
-/// <summary>Issue 8: the story tab of the product and category edit pages and the story it puts on the storefront page.</summary>
+/// <summary>The story tab of the product and category edit pages and the story it puts on the storefront page.</summary>
 public class EntityStoryTabTests
 {
     private const string Prefix = "CustomProperties[easycreatorstory].";

@@ -107,7 +107,7 @@ public class MediaManagerTests
         Assert.Equal(!opens, html.Contains("The media manager is switched off"));
     }
 
-    // ── Job 1: open and browse ────────────────────────────────────────
+    // ── Open and browse ───────────────────────────────────────────────
 
     [Fact]
     public async Task Opens_the_page_and_lists_files_paged_searched_and_filtered_by_type()
@@ -171,7 +171,7 @@ public class MediaManagerTests
         Assert.Equal(sub, (int)Folder(root, "file/sub")["id"]!);
     }
 
-    // ── Job 2: folders ────────────────────────────────────────────────
+    // ── Folders ───────────────────────────────────────────────────────
 
     [Fact]
     public async Task Creates_renames_moves_copies_and_deletes_folders()
@@ -218,7 +218,7 @@ public class MediaManagerTests
         Assert.Equal(("a.png", width), ((string)copy["name"]!, (int)copy["width"]!));
     }
 
-    // ── Job 3: files ──────────────────────────────────────────────────
+    // ── Files ─────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Renames_replaces_moves_copies_trashes_restores_and_deletes_files()
@@ -305,7 +305,7 @@ public class MediaManagerTests
         Assert.Equal([orphan], trash.Select(x => (int)x["id"]!));
     }
 
-    // ── Job 4: download ───────────────────────────────────────────────
+    // ── Download ──────────────────────────────────────────────────────
 
     [Fact]
     public async Task Downloads_one_file_as_itself_and_several_files_or_a_folder_as_a_zip()
@@ -337,7 +337,7 @@ public class MediaManagerTests
         Assert.Equal(0, (await none.Content.ReadAsByteArrayAsync()).Length);
     }
 
-    // ── Job 5: edit file ──────────────────────────────────────────────
+    // ── Edit file ─────────────────────────────────────────────────────
 
     [Fact]
     public async Task Edits_title_alt_comment_tags_and_language_values_of_a_file()
@@ -384,7 +384,7 @@ public class MediaManagerTests
         Assert.Equal(Enumerable.Repeat("same", count), titles);
     }
 
-    // ── Job 6: WebP ───────────────────────────────────────────────────
+    // ── WebP ──────────────────────────────────────────────────────────
 
     [Fact]
     public async Task Converts_images_to_a_webp_copy_beside_them_and_skips_other_files()
@@ -408,7 +408,7 @@ public class MediaManagerTests
         Assert.Equal("WEBP", System.Text.Encoding.ASCII.GetString(bytes, 8, 4));
     }
 
-    // ── Job 7: browse button and editor media ─────────────────────────
+    // ── Browse button and editor media ────────────────────────────────
 
     [Theory]
     [InlineData(true, null, true)]

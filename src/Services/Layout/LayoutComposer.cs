@@ -980,7 +980,7 @@ namespace QUALARA.EasyCreator.Services.Layout
         /// Only positive values with a px unit, or no unit at all, count. Other units yield null,
         /// so callers fall back to the next source.
         /// </summary>
-        private static double? PadPx(Dim d) => d != null && d.Value != null && (d.Unit ?? "px") == "px" && d.Value.Value > 0 ? (double?)(double)d.Value.Value : null;
+        private static double? PadPx(Dim d) => d != null && d.Value != null && (d.Unit ?? "px") == "px" && d.Value.Value > 0 ? (double)d.Value.Value : null;
         private static string Num(double v) => v.ToString("0.#", CultureInfo.InvariantCulture);
 
         // Eine Achse (Position + Größe) zwischen Start-/Endanker absolut positionieren; Prozent gegen die Containergröße (Designpixel).

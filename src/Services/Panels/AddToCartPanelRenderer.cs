@@ -5,7 +5,7 @@ using Smartstore;
 namespace QUALARA.EasyCreator.Services.Panels
 {
     /// <summary>
-    /// Kaufformular (ADR-004 Phase 7-FU3): Button „In den Warenkorb“, Link auf /easycreator/addtocart.
+    /// Kaufformular: Button „In den Warenkorb“, Link auf /easycreator/addtocart.
     /// Ohne Artikel-Zuordnung: Button ohne Ziel (noch nicht veröffentlicht).
     /// </summary>
     public class AddToCartPanelRenderer : IPanelRenderer

@@ -3,7 +3,7 @@ using QUALARA.EasyCreator.Services.Layout;
 namespace QUALARA.EasyCreator.Services.Panels
 {
     /// <summary>
-    /// Blog-Prop (ADR-004 Phase 7-FU3 REST): gibt content.html aus.
+    /// Blog-Prop: gibt content.html aus.
     /// </summary>
     public class BlogPanelRenderer : IPanelRenderer
     {

@@ -6,7 +6,7 @@ using Smartstore;
 namespace QUALARA.EasyCreator.Services.Panels
 {
     /// <summary>
-    /// buttonlist (ADR-004 §2.1.3a): rendert den ersten sichtbaren Knopf der Liste mittig.
+    /// buttonlist: rendert den ersten sichtbaren Knopf der Liste mittig.
     /// </summary>
     public class ButtonListPanelRenderer : IPanelRenderer
     {

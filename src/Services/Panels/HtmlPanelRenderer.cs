@@ -2,7 +2,7 @@ using QUALARA.EasyCreator.Services.Layout;
 
 namespace QUALARA.EasyCreator.Services.Panels
 {
-    /// <summary>html-Provider (ADR-004 §2.1.3): gibt content.html unverändert aus.</summary>
+    /// <summary>html-Provider: gibt content.html unverändert aus.</summary>
     public class HtmlPanelRenderer : IPanelRenderer
     {
         public IEnumerable<string> PanelTypes => new[] { "html" };

@@ -3,7 +3,7 @@ using Smartstore;
 
 namespace QUALARA.EasyCreator.Services.Panels
 {
-    /// <summary>iframe-Provider (ADR-004 §2.1.3): content.url einbetten (http/https), sonst weicher Zustand.</summary>
+    /// <summary>iframe-Provider: content.url einbetten (http/https), sonst weicher Zustand.</summary>
     public class IframePanelRenderer : IPanelRenderer
     {
         public IEnumerable<string> PanelTypes => new[] { "iframe" };
